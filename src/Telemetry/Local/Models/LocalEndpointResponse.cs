@@ -1,0 +1,36 @@
+using RestSharp;
+using System.Collections.Generic;
+
+namespace DrabeRex.Model.Telemetry.Local.Models
+{
+    public class LocalEndpointResponse
+    {
+        /// <summary>
+        /// HTTP Status Code.
+        /// </summary>
+        public int ResponseCode { get; private set; }
+
+        /// <summary>
+        /// Meta description json string.
+        /// </summary>
+        public string? Meta { get; private set; }
+
+        /// <summary>
+        /// Data response json string.
+        /// </summary>
+        public string? Data { get; private set; }
+
+        /// <summary>
+        /// Response headers.
+        /// </summary>
+        public IList<Parameter>? Headers { get; private set; }
+
+        public LocalEndpointResponse(int responseCode, string? meta, string? data, IList<Parameter>? headers)
+        {
+            ResponseCode = responseCode;
+            Meta = meta;
+            Data = data;
+            Headers = headers;
+        }
+    }
+}
