@@ -111,7 +111,7 @@ namespace DrabeRex.Model.Telemetry.Local
         /// </summary>
         public void SetUuid(string uuid)
         {
-            _ = TelemetryHelper.ThrowIfNoUuid(uuid, nameof(uuid));
+            TelemetryHelper.ThrowIfNoUuid(uuid, nameof(uuid));
 
             lock (_dataLock)
             {

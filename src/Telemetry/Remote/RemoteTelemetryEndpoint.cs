@@ -1,7 +1,6 @@
 using AlbeLix;
 using AlbeLix.Helper;
 using AlbeLix.Models;
-using AlbeLix.Models.Remote.Models;
 using DrabeRex.Model.Telemetry.Remote.Enums;
 using DrabeRex.Model.Telemetry.Remote.Interfaces;
 using DrabeRex.Model.Telemetry.Remote.Models;
@@ -126,7 +125,7 @@ namespace DrabeRex.Model.Telemetry.Remote
             // Set proper request type
             Method method = remoteRequestType switch
             {
-                RemoteRequestType.GetData => Method.Get,
+                RemoteRequestType.Get => Method.Get,
                 RemoteRequestType.Post => Method.Post,
                 _ => Method.Get,
             };

@@ -1,5 +1,4 @@
 using AlbeLix.Helper;
-using AlbeLix.Models.Remote.Models;
 using CytaLin.Commons.Interfaces;
 using DrabeRex.Model.Helper;
 using DrabeRex.Model.Telemetry.Local.Models;

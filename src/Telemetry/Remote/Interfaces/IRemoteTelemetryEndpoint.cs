@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using AlbeLix.Models.Remote.Models;
 using DrabeRex.Model.Telemetry.Remote.Enums;
 using DrabeRex.Model.Telemetry.Remote.Models;
 

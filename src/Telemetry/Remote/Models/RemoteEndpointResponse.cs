@@ -1,9 +1,9 @@
 using RestSharp;
 using System.Collections.Generic;
 
-namespace DrabeRex.Model.Telemetry.Local.Models
+namespace DrabeRex.Model.Telemetry.Remote.Models
 {
-    public class LocalEndpointResponse
+    public class RemoteEndpointResponse
     {
         /// <summary>
         /// HTTP Status Code.
@@ -23,9 +23,9 @@ namespace DrabeRex.Model.Telemetry.Local.Models
         /// <summary>
         /// Response headers.
         /// </summary>
-        public IList<Parameter>? Headers { get; private set; }
+        public IReadOnlyCollection<Parameter>? Headers { get; private set; }
 
-        public LocalEndpointResponse(int responseCode, string? meta, string? data, IList<Parameter>? headers)
+        public RemoteEndpointResponse(int responseCode, string? meta, string? data, IReadOnlyCollection<Parameter>? headers)
         {
             ResponseCode = responseCode;
             Meta = meta;
