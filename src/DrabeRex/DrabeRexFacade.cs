@@ -60,7 +60,7 @@ namespace DrabeRex
         {
             _lockObject = new object();
             _accessToken = "***REMOVED***";
-            _remoteTelemetryHost = "https://datahub.example/v1";
+            _remoteTelemetryHost = Environment.GetEnvironmentVariable("DRABEREX_TELEMETRY_HOST") ?? "https://datahub.example/v1";
             _debugMode = false;
         }
 
