@@ -161,7 +161,7 @@ namespace DrabeRex.Model.Telemetry.Remote
             else if (request.Payload != null)
             {
 
-                _ = restRequest.AddJsonBody(request.Payload);
+                _ = restRequest.AddJsonBody(JsonSerializer.Serialize(request.Payload));
 
                 // hash a post body content
                 Parameter? parameter = restRequest.Parameters.FirstOrDefault(x => x.Type == ParameterType.RequestBody);
