@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using DrabeRex.Model.Telemetry.Local;
 using DrabeRex.Model.Telemetry.Local.Models;
 using DrabeRex.Model.Telemetry.Model;

@@ -32,8 +32,8 @@ namespace AlbeLix.Models
         public string? PromoTag { get; set; }
 
         /// <summary>
-        /// Purpose of the application.
+        /// Purpose of the application; never null, since callers write Purpose.ToString().
         /// </summary>
-        public string? Purpose { get; set; }
+        public string Purpose { get; set; } = string.Empty;
     }
 }
