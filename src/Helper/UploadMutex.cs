@@ -24,9 +24,9 @@ namespace DrabeRex.Model.Helper
             try
             {
                 // If the named mutex already exists, another instance holds the upload, so this
-                // call returns false without waiting.
-                _mutex = Mutex.OpenExisting(_localUploadMutex);
-                _mutex.Dispose();
+                // call returns false without waiting. The opened handle is only disposed, so a mutex
+                // held by this process stays in _mutex.
+                Mutex.OpenExisting(_localUploadMutex).Dispose();
             }
             catch (Exception)
             {
@@ -44,13 +44,12 @@ namespace DrabeRex.Model.Helper
         /// </summary>
         public static void Unregister()
         {
-            // _acquired is never reset to false, so a second Unregister after the first would use
-            // a null _mutex.
             if (_acquired)
             {
                 _mutex.ReleaseMutex();
                 _mutex.Dispose();
                 _mutex = null;
+                _acquired = false;
             }
         }
     }

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using AlbeLix.Helper;
 using AlbeLix.Models;
+using DrabeRex.Model.Helper;
 using DrabeRex.Model.Telemetry.Local;
 using DrabeRex.Model.Telemetry.Remote.Enums;
 using PrinoTia.Model.Models;
@@ -201,6 +203,27 @@ namespace DrabeRex.Tests
             Assert.Equal(0, DrabeRexFacade.GetTelemetryEntryCount());
             Assert.False(_fixture.Store.TelemetryCallBlockedByRetryAfterHeader());
             Assert.Equal(userId, _fixture.Store.GetUuid());
+        }
+
+        [Fact]
+        public void Timer_J10_TickUploadsTheQueueWhenNoOtherUploadHoldsTheMutex()
+        {
+            _fixture.ComposeWithEmptyStore();
+            DrabeRexFacade.AddLocalEventTelemetry("j10", "timed");
+            _fixture.Store.SetNextLocalUploadDateTime(DateTime.Now.AddMinutes(-1));
+            MethodInfo tick = typeof(DrabeRexFacade).GetMethod("TimerOnElapsed", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+            // While an upload of this process holds the mutex, a tick is refused and leaves it held.
+            Assert.True(UploadMutex.Register());
+            _ = tick.Invoke(null, new object?[] { null, null });
+            Assert.Contains("info #5 - Transfer of telemetry data not allowed.", _fixture.Logger.Messages);
+            Assert.DoesNotContain("action=timed", _fixture.Server.Log);
+            UploadMutex.Unregister();
+
+            _ = tick.Invoke(null, new object?[] { null, null });
+            Assert.Contains("debug #4 - (1)", _fixture.Logger.Messages);
+            Assert.Contains("category=j10, action=timed", _fixture.Server.Log);
+            Assert.Equal(0, DrabeRexFacade.GetTelemetryEntryCount());
         }
     }
 }

@@ -145,6 +145,17 @@ namespace DrabeRex.Tests
             Assert.Equal(status, service.SendSingleTelemetry(Point("mapped")).TelemetrySendStatus);
         }
 
+        [Theory]
+        [InlineData(503, "<html><body>Down for maintenance</body></html>", TelemetrySendStatus.ServerMaintenance)]
+        [InlineData(500, "[]", TelemetrySendStatus.InternalServerError)]
+        public void ServerAnswer_NotAJsonObject_StillMapsToStatus(int code, string body, TelemetrySendStatus status)
+        {
+            using FixedAnswerServer server = new(code, body);
+            RemoteTelemetryService service = new(new RemoteTelemetryEndpoint(Parts.App, server.Host, Secrets.Token), null!);
+
+            Assert.Equal(status, service.SendSingleTelemetry(Point("maintenance")).TelemetrySendStatus);
+        }
+
         [Fact]
         public void WrongToken_IsInvalidAccess()
         {

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using AlbeLix.Models;
@@ -95,6 +98,35 @@ namespace DrabeRex.Tests
 
         public Task<RemoteEndpointResponse> RequestAsync(RemoteEndpointRequest request, RemoteRequestType remoteRequestType,
             CancellationToken cancellationToken) => Task.FromResult(Request(request, remoteRequestType));
+    }
+
+    /// <summary>
+    /// A server on a free port that answers one request with a fixed status code and body.
+    /// </summary>
+    internal sealed class FixedAnswerServer : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+
+        public string Host { get; }
+
+        public FixedAnswerServer(int code, string body)
+        {
+            TcpListener probe = new(IPAddress.Loopback, 0);
+            probe.Start();
+            Host = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            _listener.Prefixes.Add(Host);
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                HttpListenerContext context = await _listener.GetContextAsync();
+                context.Response.StatusCode = code;
+                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
+                context.Response.Close();
+            });
+        }
+
+        public void Dispose() => _listener.Close();
     }
 
     /// <summary>

@@ -142,7 +142,8 @@ namespace DrabeRex.Model.Telemetry.Model
         }
 
         /// <summary>
-        /// Multiply-by-prime and XOR combination over the same fields as Equals; unchecked lets the
+        /// Multiply-by-prime and XOR combination over the same fields as Equals but EventValue, which
+        /// Equals compares within 0.001, so equal points share a hash code; unchecked lets the
         /// multiplications wrap on overflow instead of throwing.
         /// </summary>
         public override int GetHashCode()
@@ -154,7 +155,6 @@ namespace DrabeRex.Model.Telemetry.Model
                 hashCode = (hashCode * 397) ^ (EventAction?.GetHashCode() ?? 0);
                 hashCode = (hashCode * 397) ^ AppId;
                 hashCode = (hashCode * 397) ^ (EventLabel?.GetHashCode() ?? 0);
-                hashCode = (hashCode * 397) ^ EventValue.GetHashCode();
                 hashCode = (hashCode * 397) ^ (EventDate?.GetHashCode() ?? 0);
                 hashCode = (hashCode * 397) ^ (AppVersion?.GetHashCode() ?? 0);
                 hashCode = (hashCode * 397) ^ (AppPromoTag?.GetHashCode() ?? 0);

@@ -96,10 +96,20 @@ namespace DrabeRex.Model.Telemetry.Remote
         {
             string meta = string.Empty;
             string data = string.Empty;
-            if (!string.IsNullOrWhiteSpace(restResponse.Content))
+            JsonObject? response = null;
+            try
             {
-                JsonNode? response = JsonNode.Parse(restResponse.Content);
+                // A body that is not a JSON object, e.g. an HTML maintenance page or an array,
+                // leaves meta and data empty, so the status code still decides the result.
+                if (!string.IsNullOrWhiteSpace(restResponse.Content))
+                    response = JsonNode.Parse(restResponse.Content) as JsonObject;
+            }
+            catch (JsonException)
+            {
+            }
 
+            if (response != null)
+            {
                 JsonNode? metadata = response!["meta"];
                 JsonNode? dataContent = response!["data"];
 
