@@ -67,17 +67,17 @@ namespace DrabeRex.Tests
     }
 
     /// <summary>
-    /// Runs the facade's tests by name, so J1 sees the facade before it is composed.
+    /// Runs the compose test first, so it sees the facade before it is composed.
     /// </summary>
-    public sealed class ByNameOrderer : ITestCaseOrderer
+    public sealed class ComposeFirstOrderer : ITestCaseOrderer
     {
         public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases)
             where TTestCase : ITestCase =>
-            testCases.OrderBy(x => x.TestMethod.Method.Name, StringComparer.Ordinal);
+            testCases.OrderBy(x => x.TestMethod.Method.Name != nameof(FacadeTests.Compose_RefusesNullOrNegative_ThenComposesOnce));
     }
 
     [Collection("Facade")]
-    [TestCaseOrderer("DrabeRex.Tests.ByNameOrderer", "DrabeRex.Tests")]
+    [TestCaseOrderer("DrabeRex.Tests.ComposeFirstOrderer", "DrabeRex.Tests")]
     public sealed class FacadeTests
     {
         private readonly FacadeFixture _fixture;
@@ -85,7 +85,7 @@ namespace DrabeRex.Tests
         public FacadeTests(FacadeFixture fixture) => _fixture = fixture;
 
         [Fact]
-        public void J1_Compose_RefusesNullOrNegative_ThenComposesOnce()
+        public void Compose_RefusesNullOrNegative_ThenComposesOnce()
         {
             RecordingLogger logger = new();
             Assert.False(DrabeRexFacade.IsComposed);
@@ -106,27 +106,27 @@ namespace DrabeRex.Tests
         }
 
         [Fact]
-        public async Task J2_SendEvent_ReachesServerSignedOrFailsLocally()
+        public async Task SendEvent_ReachesServerSignedOrFailsLocally()
         {
             _fixture.ComposeWithEmptyStore();
 
-            Assert.Equal(TelemetrySendStatus.Ok, DrabeRexFacade.SendEventTelemetry("j2", "sync", "label", 2.5));
-            Assert.Equal(TelemetrySendStatus.Ok, await DrabeRexFacade.SendEventTelemetryAsync("j2", "async", true));
+            Assert.Equal(TelemetrySendStatus.Ok, DrabeRexFacade.SendEventTelemetry("send", "sync", "label", 2.5));
+            Assert.Equal(TelemetrySendStatus.Ok, await DrabeRexFacade.SendEventTelemetryAsync("send", "async", true));
             string userId = _fixture.Store.GetUuid()!;
-            Assert.Contains($"category=j2, action=sync, label=label, value=2.5, user={userId}", _fixture.Server.Log);
-            Assert.Contains("category=j2, action=async", _fixture.Server.Log);
+            Assert.Contains($"category=send, action=sync, label=label, value=2.5, user={userId}", _fixture.Server.Log);
+            Assert.Contains("category=send, action=async", _fixture.Server.Log);
 
             Assert.Equal(TelemetrySendStatus.LocalException, DrabeRexFacade.SendEventTelemetry("", "empty"));
-            Assert.Equal(TelemetrySendStatus.LocalException, await DrabeRexFacade.SendEventTelemetryAsync("j2", " "));
+            Assert.Equal(TelemetrySendStatus.LocalException, await DrabeRexFacade.SendEventTelemetryAsync("send", " "));
         }
 
         [Fact]
-        public void J3_AddLocalEvent_StoresInPasswordZipGroupedByApp()
+        public void AddLocalEvent_StoresInPasswordZipGroupedByApp()
         {
             _fixture.ComposeWithEmptyStore();
 
-            DrabeRexFacade.AddLocalEventTelemetry("j3", "one", "label", 1);
-            DrabeRexFacade.AddLocalEventTelemetry("j3", "two", true);
+            DrabeRexFacade.AddLocalEventTelemetry("store", "one", "label", 1);
+            DrabeRexFacade.AddLocalEventTelemetry("store", "two", true);
 
             Assert.True(File.Exists(Path.Combine(_fixture.Folder, ".teleData2")));
             var group = Assert.Single(_fixture.Store.GetTelemetryContainer()!.LocalTelemetryEventData);
@@ -137,51 +137,51 @@ namespace DrabeRex.Tests
         }
 
         [Fact]
-        public void J4_Count_IsTheNumberOfGroups()
+        public void Count_IsTheNumberOfGroups()
         {
             _fixture.ComposeWithEmptyStore();
             Assert.Equal(0, DrabeRexFacade.GetTelemetryEntryCount());
 
-            DrabeRexFacade.AddLocalEventTelemetry("j4", "one");
-            DrabeRexFacade.AddLocalEventTelemetry("j4", "two");
+            DrabeRexFacade.AddLocalEventTelemetry("count", "one");
+            DrabeRexFacade.AddLocalEventTelemetry("count", "two");
 
             Assert.Equal(1, DrabeRexFacade.GetTelemetryEntryCount());
         }
 
         [Fact]
-        public void J5_SendLocal_UploadsQueueWhenDueOrForced()
+        public void SendLocal_UploadsQueueWhenDueOrForced()
         {
             _fixture.ComposeWithEmptyStore();
             Assert.Equal(TelemetrySendStatus.NoData, DrabeRexFacade.SendLocalTelemetry(true));
 
-            DrabeRexFacade.AddLocalEventTelemetry("j5", "first");
-            DrabeRexFacade.AddLocalEventTelemetry("j5", "second");
+            DrabeRexFacade.AddLocalEventTelemetry("upload", "first");
+            DrabeRexFacade.AddLocalEventTelemetry("upload", "second");
             Assert.Equal(TelemetrySendStatus.BlockedByNextUploadDateTime, DrabeRexFacade.SendLocalTelemetry());
             Assert.Equal(TelemetrySendStatus.Ok, DrabeRexFacade.SendLocalTelemetry(true));
             Assert.Equal(0, DrabeRexFacade.GetTelemetryEntryCount());
-            Assert.Contains("category=j5, action=first", _fixture.Server.Log);
-            Assert.Contains("category=j5, action=second", _fixture.Server.Log);
+            Assert.Contains("category=upload, action=first", _fixture.Server.Log);
+            Assert.Contains("category=upload, action=second", _fixture.Server.Log);
 
             // Once the next-upload time has passed, no force is needed; the time then moves on.
-            DrabeRexFacade.AddLocalEventTelemetry("j5", "due");
+            DrabeRexFacade.AddLocalEventTelemetry("upload", "due");
             _fixture.Store.SetNextLocalUploadDateTime(DateTime.Now.AddMinutes(-1));
             Assert.Equal(TelemetrySendStatus.Ok, DrabeRexFacade.SendLocalTelemetry());
-            Assert.Contains("category=j5, action=due", _fixture.Server.Log);
+            Assert.Contains("category=upload, action=due", _fixture.Server.Log);
             Assert.True(_fixture.Store.TelemetryCallBlockedByNextUploadDateTime());
         }
 
         [Fact]
-        public async Task J6_SendOrAdd_QueuesWhatIsNotSent()
+        public async Task SendOrAdd_QueuesWhatIsNotSent()
         {
             _fixture.ComposeWithEmptyStore();
 
-            DrabeRexFacade.SendOrAddEventTelemetry("j6", "sent");
-            Assert.Contains("category=j6, action=sent", _fixture.Server.Log);
+            DrabeRexFacade.SendOrAddEventTelemetry("fallback", "sent");
+            Assert.Contains("category=fallback, action=sent", _fixture.Server.Log);
             Assert.Equal(0, DrabeRexFacade.GetTelemetryEntryCount());
 
             // A kept Retry-After answers TooManyRequests without a call, so the event is queued.
             _fixture.Store.SetRetryAfterDateTime(DateTime.Now.AddHours(1));
-            await DrabeRexFacade.SendOrAddEventTelemetryAsync("j6", "held");
+            await DrabeRexFacade.SendOrAddEventTelemetryAsync("fallback", "held");
             Assert.DoesNotContain("action=held", _fixture.Server.Log);
             Assert.Equal("held", Assert.Single(Assert.Single(_fixture.Store.GetTelemetryContainer()!.LocalTelemetryEventData).Events).Action);
 
@@ -189,10 +189,10 @@ namespace DrabeRex.Tests
         }
 
         [Fact]
-        public void J7_Reset_GivesEmptyStoreWithTheRegisteredUserId()
+        public void Reset_GivesEmptyStoreWithTheRegisteredUserId()
         {
             _fixture.ComposeWithEmptyStore();
-            DrabeRexFacade.AddLocalEventTelemetry("j7", "one");
+            DrabeRexFacade.AddLocalEventTelemetry("reset", "one");
             _fixture.Store.SetRetryAfterDateTime(DateTime.Now.AddHours(1));
             string userId = Guid.NewGuid().ToString();
             new LocalRegistrationService(new LocalRegistrationEndpoint(_fixture.Folder), new RegistrationTimeProvider())
@@ -206,10 +206,10 @@ namespace DrabeRex.Tests
         }
 
         [Fact]
-        public void Timer_J10_TickUploadsTheQueueWhenNoOtherUploadHoldsTheMutex()
+        public void Timer_TickUploadsTheQueueWhenNoOtherUploadHoldsTheMutex()
         {
             _fixture.ComposeWithEmptyStore();
-            DrabeRexFacade.AddLocalEventTelemetry("j10", "timed");
+            DrabeRexFacade.AddLocalEventTelemetry("timer", "timed");
             _fixture.Store.SetNextLocalUploadDateTime(DateTime.Now.AddMinutes(-1));
             MethodInfo tick = typeof(DrabeRexFacade).GetMethod("TimerOnElapsed", BindingFlags.NonPublic | BindingFlags.Static)!;
 
@@ -222,7 +222,7 @@ namespace DrabeRex.Tests
 
             _ = tick.Invoke(null, new object?[] { null, null });
             Assert.Contains("debug #4 - (1)", _fixture.Logger.Messages);
-            Assert.Contains("category=j10, action=timed", _fixture.Server.Log);
+            Assert.Contains("category=timer, action=timed", _fixture.Server.Log);
             Assert.Equal(0, DrabeRexFacade.GetTelemetryEntryCount());
         }
     }

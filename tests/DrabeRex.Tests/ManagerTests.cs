@@ -22,7 +22,7 @@ namespace DrabeRex.Tests
                 appVersion: Parts.App.VersionString);
 
         [Fact]
-        public void J8_UserId_IsTheRegisteredUsersUuid()
+        public void UserId_IsTheRegisteredUsersUuid()
         {
             using TempFolder folder = new();
             using RunningServer server = new();
@@ -30,10 +30,10 @@ namespace DrabeRex.Tests
             string userId = Guid.NewGuid().ToString();
             parts.Registration.SetLocalUser(new User { IxnoTec = userId });
 
-            Assert.Equal(TelemetrySendStatus.Ok, parts.Manager(server.Host).SendTelemetryDataPoint(Point("j8")));
+            Assert.Equal(TelemetrySendStatus.Ok, parts.Manager(server.Host).SendTelemetryDataPoint(Point("user")));
 
             Assert.Equal(userId, parts.Local.GetUuid());
-            Assert.Contains($"action=j8, label=, value=, user={userId}", server.Log);
+            Assert.Contains($"action=user, label=, value=, user={userId}", server.Log);
         }
 
         [Fact]
@@ -59,7 +59,7 @@ namespace DrabeRex.Tests
         }
 
         [Fact]
-        public void J9_ServerRetryAfter_IsKeptAndHonouredWithoutACall()
+        public void ServerRetryAfter_IsKeptAndHonouredWithoutACall()
         {
             using TempFolder folder = new();
             using RunningServer server = new(requestsPerMinute: 0);
@@ -100,7 +100,7 @@ namespace DrabeRex.Tests
         }
 
         [Fact]
-        public void J11_DebugManager_MovesNextUploadThirtySecondsOn()
+        public void DebugManager_MovesNextUploadThirtySecondsOn()
         {
             using TempFolder folder = new();
             Parts parts = new(folder.Path);

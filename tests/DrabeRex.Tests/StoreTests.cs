@@ -23,7 +23,7 @@ namespace DrabeRex.Tests
                 promoTag, purpose, userId);
 
         [Fact]
-        public void J12_QueuedGroupsAndEvents_CanBeEdited()
+        public void QueuedGroupsAndEvents_CanBeEdited()
         {
             LocalTelemetryContainer container = new(1);
             container.AddTelemetryDataPoint(Point("first"));
