@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -36,13 +35,12 @@ namespace DrabeRex
 
         /// <summary>
         /// Every lock in this class goes through this property so all callers share the single lock
-        /// object. The StackFrame it builds is never read.
+        /// object.
         /// </summary>
-        private static object Obj
+        private static object LockObject
         {
             get
             {
-                var stackFrame = new StackFrame(1);
                 return _lockObject;
             }
         }
@@ -91,7 +89,7 @@ namespace DrabeRex
         {
             try
             {
-                lock (Obj)
+                lock (LockObject)
                 {
                     // Checked inside the lock so two threads racing into Compose cannot build two
                     // managers or start two timers.

@@ -126,9 +126,9 @@ namespace DrabeRex.Model.Telemetry.Local
 
         public bool TelemetryCallBlockedByRetryAfterHeader()
         {
-            DateTime? retryptr = GetRetryAfterDateTime();
+            DateTime? retryAfterDateTime = GetRetryAfterDateTime();
 
-            bool result = retryptr.HasValue && DateTime.Compare(DateTime.Now, retryptr.Value) < 0;
+            bool result = retryAfterDateTime.HasValue && DateTime.Compare(DateTime.Now, retryAfterDateTime.Value) < 0;
             return result;
         }
 

@@ -59,10 +59,10 @@ namespace DrabeRex.Model.Telemetry.Remote
                 _ = Guard.ThrowIfNullorLess(point.AppId, nameof(point.AppId));
 
                 Dictionary<string, string> parameterDictionary = BuildEventParameters(point);
-                RemoteEndpointRequest remote = new(_routeTelemetry, parameterDictionary);
+                RemoteEndpointRequest request = new(_routeTelemetry, parameterDictionary);
 
                 // Wait for responses
-                RemoteEndpointResponse response = await _remoteTelemetryEndpoint.RequestAsync(remote, RemoteRequestType.Post, cancellationToken);
+                RemoteEndpointResponse response = await _remoteTelemetryEndpoint.RequestAsync(request, RemoteRequestType.Post, cancellationToken);
 
                 return ParseTelemetryStatus(response);
             }
@@ -161,10 +161,10 @@ namespace DrabeRex.Model.Telemetry.Remote
             _ = Guard.ThrowIfNull(localTelemetryEventData, nameof(localTelemetryEventData));
 
             // Upload data to server
-            RemoteEndpointRequest remote = new(_routeTelemetry, null, localTelemetryEventData);
+            RemoteEndpointRequest request = new(_routeTelemetry, null, localTelemetryEventData);
 
             // Wait for responses
-            RemoteEndpointResponse response = await _remoteTelemetryEndpoint.RequestAsync(remote, RemoteRequestType.Post, cancellationToken);
+            RemoteEndpointResponse response = await _remoteTelemetryEndpoint.RequestAsync(request, RemoteRequestType.Post, cancellationToken);
 
             TelemetrySendResponse result = ParseTelemetryStatus(response);
 
