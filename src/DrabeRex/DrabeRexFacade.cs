@@ -244,9 +244,7 @@ namespace DrabeRex
 
                 // UserId and SessionId are left empty here; the manager fills them in before
                 // sending.
-                var status = await _telemetryManager.SendTelemetryDataPointAsync(point, _cancellationToken);
-
-                return status;
+                return await _telemetryManager.SendTelemetryDataPointAsync(point, _cancellationToken);
             }
             catch (Exception exception)
             {
@@ -294,9 +292,7 @@ namespace DrabeRex
                     null,
                     eventNonInteraction);
 
-                var status = _telemetryManager.SendTelemetryDataPoint(point);
-
-                return status;
+                return _telemetryManager.SendTelemetryDataPoint(point);
             }
             catch (Exception exception)
             {

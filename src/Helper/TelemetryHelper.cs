@@ -109,11 +109,10 @@ namespace DrabeRex.Model.Helper
                 // Fallback to the HTTP date form, e.g. "Wed, 21 Oct 2015 07:28:00 GMT".
                 // AssumeUniversal converts the result to local time, matching the DateTime.Now
                 // values elsewhere.
-                var retryAfter = DateTime.ParseExact(headerValue,
+                return DateTime.ParseExact(headerValue,
                     "ddd, dd MMM yyyy HH:mm:ss 'GMT'",
                     CultureInfo.InvariantCulture.DateTimeFormat,
                     DateTimeStyles.AssumeUniversal);
-                return retryAfter;
             }
             catch (Exception exception)
             {

@@ -55,8 +55,7 @@ public sealed class LocalTelemetryEndpoint : ILocalTelemetryEndpoint
 
         try
         {
-            LocalTelemetryContainer? result = ZippedJsonSerializationHelper.DeserializeFromFileInZip<LocalTelemetryContainer>(_telemetryFile, dataFile, _password);
-            return result;
+            return ZippedJsonSerializationHelper.DeserializeFromFileInZip<LocalTelemetryContainer>(_telemetryFile, dataFile, _password);
         }
         catch (Exception)
         {

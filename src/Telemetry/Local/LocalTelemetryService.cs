@@ -128,20 +128,17 @@ namespace DrabeRex.Model.Telemetry.Local
         {
             DateTime? retryAfterDateTime = GetRetryAfterDateTime();
 
-            bool result = retryAfterDateTime.HasValue && DateTime.Compare(DateTime.Now, retryAfterDateTime.Value) < 0;
-            return result;
+            return retryAfterDateTime.HasValue && DateTime.Compare(DateTime.Now, retryAfterDateTime.Value) < 0;
         }
 
         public bool TelemetryCallBlockedByNextUploadDateTime()
         {
-            bool result = DateTime.Compare(DateTime.Now, GetNextLocalUploadDateTime()) < 0;
-            return result;
+            return DateTime.Compare(DateTime.Now, GetNextLocalUploadDateTime()) < 0;
         }
 
         public bool TelemetryCallBlockedByFlowId(int threshold)
         {
-            bool result = GetFlowId() > threshold;
-            return result;
+            return GetFlowId() > threshold;
         }
 
         /// <summary>

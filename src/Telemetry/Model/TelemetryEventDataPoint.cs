@@ -101,8 +101,7 @@ namespace DrabeRex.Model.Telemetry.Model
             if (eventDate != null)
             {
                 // Local offset is kept, e.g. 2 PM in UTC+02:00 becomes "...T14:00:00+02:00".
-                var date = TelemetryHelper.ConvertDateTimeToIso8601String(eventDate);
-                EventDate = date;
+                EventDate = TelemetryHelper.ConvertDateTimeToIso8601String(eventDate);
             }
 
             AppVersion = appVersion;

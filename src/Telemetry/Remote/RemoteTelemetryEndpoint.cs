@@ -110,8 +110,8 @@ namespace DrabeRex.Model.Telemetry.Remote
 
             if (response != null)
             {
-                JsonNode? metadata = response!["meta"];
-                JsonNode? dataContent = response!["data"];
+                JsonNode? metadata = response["meta"];
+                JsonNode? dataContent = response["data"];
 
                 meta = JsonSerializer.Serialize(metadata);
                 data = JsonSerializer.Serialize(dataContent);
@@ -120,12 +120,10 @@ namespace DrabeRex.Model.Telemetry.Remote
                 if (string.Equals(data, "{[]}") || string.Equals(data, "[]")) data = string.Empty;
             }
 
-            RemoteEndpointResponse result = new(Convert.ToInt32(restResponse.StatusCode),
-                                                meta,
-                                                data,
-                                                restResponse.Headers);
-
-            return result;
+            return new RemoteEndpointResponse(Convert.ToInt32(restResponse.StatusCode),
+                                              meta,
+                                              data,
+                                              restResponse.Headers);
         }
 
         private void PrepareRequest(RemoteEndpointRequest request, RemoteRequestType remoteRequestType, out RestRequest restRequest)

@@ -144,9 +144,7 @@ namespace DrabeRex.Model.Telemetry.Remote
 
             RemoteEndpointResponse response = _remoteTelemetryEndpoint.Request(request, RemoteRequestType.Post);
 
-            TelemetrySendResponse result = ParseTelemetryStatus(response);
-
-            return result;
+            return ParseTelemetryStatus(response);
         }
 
         /// <summary>
@@ -166,9 +164,7 @@ namespace DrabeRex.Model.Telemetry.Remote
             // Wait for responses
             RemoteEndpointResponse response = await _remoteTelemetryEndpoint.RequestAsync(request, RemoteRequestType.Post, cancellationToken);
 
-            TelemetrySendResponse result = ParseTelemetryStatus(response);
-
-            return result;
+            return ParseTelemetryStatus(response);
         }
 
         /// <summary>
