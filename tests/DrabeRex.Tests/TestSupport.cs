@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -111,10 +110,7 @@ namespace DrabeRex.Tests
 
         public FixedAnswerServer(int code, string body)
         {
-            TcpListener probe = new(IPAddress.Loopback, 0);
-            probe.Start();
-            Host = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            Host = $"http://127.0.0.1:{Server.FreePort()}/";
             _listener.Prefixes.Add(Host);
             _listener.Start();
             _ = Task.Run(async () =>
